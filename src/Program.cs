@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -698,7 +699,7 @@ namespace CarePulse
                 DateTime lastRun = DateTime.MinValue;
                 if (dict.ContainsKey("last_run_utc") && dict["last_run_utc"] != null)
                 {
-                    DateTime.TryParse(dict["last_run_utc"].ToString(), out lastRun);
+                    DateTime.TryParse(dict["last_run_utc"].ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out lastRun);
                 }
 
                 return new SessionData
@@ -711,9 +712,9 @@ namespace CarePulse
                     FullName = dict.ContainsKey("full_name") ? dict["full_name"].ToString() : "",
                     LicenseKeyMasked = dict.ContainsKey("license_key_masked") ? dict["license_key_masked"].ToString() : "****",
                     DeviceHash = storedDevice,
-                    IssuedAt = dict.ContainsKey("issued_at") ? DateTime.Parse(dict["issued_at"].ToString()) : DateTime.UtcNow,
-                    ExpiryDate = dict.ContainsKey("expiry_date") ? DateTime.Parse(dict["expiry_date"].ToString()) : DateTime.UtcNow.AddYears(1),
-                    VerifiedAtUtc = dict.ContainsKey("verified_at_utc") ? DateTime.Parse(dict["verified_at_utc"].ToString()) : DateTime.UtcNow,
+                    IssuedAt = dict.ContainsKey("issued_at") ? DateTime.Parse(dict["issued_at"].ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) : DateTime.UtcNow,
+                    ExpiryDate = dict.ContainsKey("expiry_date") ? DateTime.Parse(dict["expiry_date"].ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) : DateTime.UtcNow.AddYears(1),
+                    VerifiedAtUtc = dict.ContainsKey("verified_at_utc") ? DateTime.Parse(dict["verified_at_utc"].ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) : DateTime.UtcNow,
                     LastRunUtc = lastRun,
                     DaysLeft = dict.ContainsKey("days_left") ? Convert.ToInt32(dict["days_left"]) : 365
                 };

@@ -17,12 +17,18 @@ namespace CarePulse.Tests
             VerifiedAtUtc = DateTime.UtcNow, LastRunUtc = DateTime.UtcNow, DaysLeft = 335
         };
 
+        // Loads it back east of UTC (Mono reads the TZ variable), where a local-time parse moves every date.
         [Fact]
-        public void SavedSessionLoadsBackOnThisDevice()
+        public void SavedSessionLoadsBackOnThisDeviceInAnyTimeZone()
         {
             SessionData saved = NewSession(HardwareFingerprint.GetDeviceId());
             SessionManager.SaveSession(saved);
-            SessionData loaded = SessionManager.LoadValidSession();
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            SessionData loaded;
+            try { loaded = SessionManager.LoadValidSession(); }
+            finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
 
             Assert.NotNull(loaded);
             foreach (var p in typeof(SessionData).GetProperties())
