@@ -47,11 +47,13 @@ namespace CarePulse.Tests
         public void ClearSessionRemovesTheFileAndLogsIt()
         {
             SessionManager.SaveSession(NewSession(HardwareFingerprint.GetDeviceId()));
+            string log = Path.Combine(Path.GetDirectoryName(SessionManager.GetSessionFilePath()), "auth.log");
+            int before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
             SessionManager.ClearSession();
 
             Assert.False(File.Exists(SessionManager.GetSessionFilePath()));
-            string log = Path.Combine(Path.GetDirectoryName(SessionManager.GetSessionFilePath()), "auth.log");
             string[] lines = File.ReadAllLines(log);
+            Assert.Equal(before + 1, lines.Length);
             Assert.Contains("EVENT=SESSION_CLEARED", lines[lines.Length - 1]);
         }
 
