@@ -14,9 +14,6 @@ using System.Windows;
 
 namespace CarePulse
 {
-    // ==========================================
-    // 1. APP CONFIGURATION & INITIALIZATION
-    // ==========================================
     public class Program
     {
         [STAThread]
@@ -289,9 +286,6 @@ namespace CarePulse
         }
     }
 
-    // ==========================================
-    // 2. CRYPTOGRAPHY: PURE MANAGED ED25519 VERIFIER
-    // ==========================================
     public static class Ed25519Verifier
     {
         private static readonly BigInteger Q;
@@ -449,9 +443,6 @@ namespace CarePulse
         }
     }
 
-    // ==========================================
-    // 3. HARDWARE FINGERPRINTING
-    // ==========================================
     public static class HardwareFingerprint
     {
         private static string _cachedId;
@@ -512,9 +503,6 @@ namespace CarePulse
         }
     }
 
-    // ==========================================
-    // 4. CERTIFICATE SESSION DATA & MAPPING
-    // ==========================================
     public class SessionData
     {
         public string CertificatePayloadJson { get; set; }
@@ -609,9 +597,6 @@ namespace CarePulse
         }
     }
 
-    // ==========================================
-    // 5. SESSION CACHE MANAGER
-    // ==========================================
     public static class SessionManager
     {
         public static string GetSessionFilePath()
