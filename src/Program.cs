@@ -173,7 +173,7 @@ namespace CarePulse
 
                 if (!File.Exists(targetPath))
                 {
-                    MessageBox.Show("CarePulse OPD application file not found:\n" + targetPath, "CarePulse Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show("CarePulse OPD application file not found:\n" + targetPath, "CarePulse Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
@@ -195,7 +195,7 @@ namespace CarePulse
                 else
                 {
                     MessageBox.Show("The local storage service could not start, so CarePulse will open in limited mode.\nPlease re-run the CarePulse setup or contact support.",
-                                    "CarePulse", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                    "CarePulse", MessageBoxButton.OK, MessageBoxImage.Warning);
                     Process.Start(new ProcessStartInfo(targetPath) { UseShellExecute = true });
                     return;
                 }
@@ -234,7 +234,7 @@ namespace CarePulse
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Failed to open CarePulse OPD:\n" + ex.Message, "CarePulse Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Failed to open CarePulse OPD:\n" + ex.Message, "CarePulse Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }
