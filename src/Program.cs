@@ -55,9 +55,9 @@ namespace CarePulse
         {
             try
             {
-                HttpWebRequest wq = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/health");
-                wq.Timeout = 900; wq.Proxy = null;
-                using (HttpWebResponse wr = (HttpWebResponse)wq.GetResponse()) { return wr.StatusCode == HttpStatusCode.OK; }
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/health");
+                request.Timeout = 900; request.Proxy = null;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) { return response.StatusCode == HttpStatusCode.OK; }
             }
             catch { return false; }
         }
@@ -66,10 +66,10 @@ namespace CarePulse
         {
             try
             {
-                HttpWebRequest wq = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/health");
-                wq.Timeout = 900; wq.Proxy = null;
-                using (HttpWebResponse wr = (HttpWebResponse)wq.GetResponse())
-                using (StreamReader sr = new StreamReader(wr.GetResponseStream(), Encoding.UTF8))
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/health");
+                request.Timeout = 900; request.Proxy = null;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     JavaScriptSerializer js = new JavaScriptSerializer();
                     Dictionary<string, object> data = js.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
@@ -95,12 +95,12 @@ namespace CarePulse
         {
             try
             {
-                HttpWebRequest wq = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/shutdown");
-                wq.Method = "POST"; wq.ContentType = "application/json"; wq.Timeout = 1500; wq.Proxy = null;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/shutdown");
+                request.Method = "POST"; request.ContentType = "application/json"; request.Timeout = 1500; request.Proxy = null;
                 byte[] b = Encoding.UTF8.GetBytes("{}");
-                wq.ContentLength = b.Length;
-                using (var s = wq.GetRequestStream()) { s.Write(b, 0, b.Length); }
-                using (wq.GetResponse()) { }
+                request.ContentLength = b.Length;
+                using (var s = request.GetRequestStream()) { s.Write(b, 0, b.Length); }
+                using (request.GetResponse()) { }
             }
             catch { }
             for (int i = 0; i < 20; i++) { Thread.Sleep(150); if (!HelperHealthy()) break; }
@@ -185,9 +185,9 @@ namespace CarePulse
                     // nudge the helper's update check
                     try
                     {
-                        HttpWebRequest wq = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/update/check");
-                        wq.Timeout = 2500; wq.Proxy = null;
-                        using (wq.GetResponse()) { }
+                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AppConfig.LocalHelperUrl + "/update/check");
+                        request.Timeout = 2500; request.Proxy = null;
+                        using (request.GetResponse()) { }
                     }
                     catch { }
                     url = AppConfig.LocalHelperUrl + "/" + fileName;
