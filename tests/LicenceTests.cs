@@ -53,39 +53,37 @@ namespace CarePulse.Tests
     {
         static byte[] Hex(string s) => Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(2 * i, 2), 16)).ToArray();
 
-        // RFC 8032, section 7.1, TEST 1 and TEST 3
-        const string Key1 = "d75a980182b10ab7d54bfed3c964073a0ee172f3daa62325af021a68f707511a";
-        const string Sig1 = "e5564300c360ac729086e2cc806e828a84877f1eb8e5d974d873e065224901555fb8821590a33bacc61e39701cf9b46bd25bf5f0595bbe24655141438e7a100b";
-        const string Key3 = "fc51cd8e6218a1a38da47ed00230f0580816ed13ba3303ac5deb911548908025";
-        const string Sig3 = "6291d657deec24024827e69c3abe01a30ce548a284743a445e3680d7db5ac3ac18ff9b538d16f290ae67f760984dc6594a7c15e9716ed28dc027beceea1ec40a";
+        // RFC 8032, section 7.1, TEST SHA(abc): the key and R both have the sign bit set
+        const string Key = "ec172b93ad5e563bf4932c70e1245034c35467ef2efd4d64ebf819683467e2bf";
+        const string Message = "ddaf35a193617abacc417349ae20413112e6fa4e89a97ea20a9eeee64b55d39a2192992a274fc1a836ba3c23a3feebbd454d4423643ce80e2a9ac94fa54ca49f";
+        const string Sig = "dc2a4459e7369633a52b1bf277839a00201009a3efbf3ecb69bea2186c26b58909351fc9ac90b3ecfdfbc7c66431e0303dca179c138ac17ad9bef1177331a704";
 
-        [Theory]
-        [InlineData(Key1, "", Sig1)]
-        [InlineData(Key3, "af82", Sig3)]
-        public void RfcVectorsVerify(string key, string message, string signature)
+        [Fact]
+        public void RfcVectorVerifies()
         {
-            Assert.True(Ed25519Verifier.Verify(Hex(key), Hex(message), Hex(signature)));
+            Assert.True(Ed25519Verifier.Verify(Hex(Key), Hex(Message), Hex(Sig)));
         }
 
         [Fact]
         public void TamperedOrMalformedInputIsRefused()
         {
-            byte[] sig = Hex(Sig3);
-            Assert.False(Ed25519Verifier.Verify(Hex(Key3), Hex("af83"), sig));
+            byte[] message = Hex(Message), sig = Hex(Sig);
+            message[0] ^= 1;
+            Assert.False(Ed25519Verifier.Verify(Hex(Key), message, sig));
             sig[40] ^= 1;
-            Assert.False(Ed25519Verifier.Verify(Hex(Key3), Hex("af82"), sig));
-            Assert.False(Ed25519Verifier.Verify(Hex(Key3).Take(31).ToArray(), Hex("af82"), Hex(Sig3)));
-            Assert.False(Ed25519Verifier.Verify(Hex(Key3), Hex("af82"), Hex(Sig3).Take(63).ToArray()));
+            Assert.False(Ed25519Verifier.Verify(Hex(Key), Hex(Message), sig));
+            Assert.False(Ed25519Verifier.Verify(Hex(Key).Take(31).ToArray(), Hex(Message), Hex(Sig)));
+            Assert.False(Ed25519Verifier.Verify(Hex(Key), Hex(Message), Hex(Sig).Take(63).ToArray()));
         }
 
         [Fact]
         public void ScalarOfAtLeastTheGroupOrderIsRefused()
         {
-            byte[] sig = Hex(Sig1);
+            byte[] sig = Hex(Sig);
             BigInteger l = BigInteger.Pow(2, 252) + BigInteger.Parse("27742317777372353535851937790883648493");
             BigInteger s = new BigInteger(sig.Skip(32).Concat(new byte[1]).ToArray()) + l;
             Array.Copy(s.ToByteArray(), 0, sig, 32, 32);
-            Assert.False(Ed25519Verifier.Verify(Hex(Key1), new byte[0], sig));
+            Assert.False(Ed25519Verifier.Verify(Hex(Key), Hex(Message), sig));
         }
     }
 
